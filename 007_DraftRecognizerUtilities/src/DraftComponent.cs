@@ -417,6 +417,30 @@ namespace DraftRecognizer.Utilities
             return _minX != _maxX || _minY != _maxY;
         }
 
+        public double GetLeft()
+        {
+            GetBoundingBox();
+            return _minX;
+        }
+
+        public double GetBottom()
+        {
+            GetBoundingBox();
+            return _minY;
+        }
+
+        public double GetRight()
+        {
+            GetBoundingBox();
+            return _maxX;
+        }
+
+        public double GetTop()
+        {
+            GetBoundingBox();
+            return _maxY;
+        }
+
         // Check if point is intersected with the component bounding box
         public bool IsIntersected(Point iPnt)
         {

@@ -55,7 +55,7 @@ namespace DraftRecognizer.Utilities
             {
                 eGluePoints glue_points = _segments[i].CanGlue(
                     _segments[i + 1], iAngleTolerance, iLinearTolerance);
-                if (glue_points != eGluePoints.No)
+                if (glue_points != eGluePoints.None)
                 {
                     _segments[i].GlueSegments(
                         _segments[i + 1], glue_points, false);
@@ -134,7 +134,7 @@ namespace DraftRecognizer.Utilities
             {
                 double no_gap;
                 if (_segments[iTestIndex].CanDashGlue(
-                    _segments[i], iLinearTolerance, out no_gap) == eGluePoints.No)
+                    _segments[i], iLinearTolerance, out no_gap) == eGluePoints.None)
                     continue;
                 // The gap to a candidate must fall between the shorter and longer lengths, within
                 // the tolerance.

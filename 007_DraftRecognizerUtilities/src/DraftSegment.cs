@@ -225,7 +225,7 @@ namespace DraftRecognizer.Utilities
         }
 
         // Максимальная или минимальная проекция точек на направление отрезка (или на перпендикуляр к нему)
-        internal double Projection(Point[] iPnts, bool isMax, bool isOrth)
+        internal double Projection(Point[] iPnts, bool isMax, bool isOrth = false)
         {
             // The local copy hides the _dir field, so the non-orthogonal case must use this._dir
             // explicitly. iPnts must not be empty.

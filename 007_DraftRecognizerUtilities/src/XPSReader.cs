@@ -23,6 +23,8 @@ namespace DraftRecognizer.Utilities
   /// </summary>
   public class XPSReader : IDisposable
   {
+    public const string XPS_EXT = ".xps";
+
     private DraftParser _parser;
 
     public List<string> Errors { get; private set; }
