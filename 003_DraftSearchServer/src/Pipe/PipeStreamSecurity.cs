@@ -10,13 +10,20 @@ public class PipeStreamSecurity
 {
     /// <summary>
     /// Passes only when the user is a member of the local built-in Administrators group, directly
-    /// or through nested groups; otherwise it throws SecurityException.
+    /// or through nested groups (off Windows, only root); otherwise it throws SecurityException.
     /// </summary>
     public void CheckPermissions(string userName)
     {
         if (userName == null)
             throw new SecurityException("Unable to verify user identity.");
 
+        if (!OperatingSystem.IsWindows())
+        {
+            // There are no local groups to read off Windows: the local administrator is root.
+            if (userName == "root")
+                return;
+        }
+        else
         using (var machineDirectoryEntry = new DirectoryEntry("WinNT://" + Environment.MachineName))
         {
             // The group is found by its well-known SID, so localized group names still resolve.

@@ -19,7 +19,7 @@ namespace DraftSearch.Server.Processor
     /// </summary>
     public class DraftSearchIndex : ISearchIndex
     {
-        private const string RecognizerFileName = @"DraftRecognizer\DraftRecognizer.Console.exe";
+        private static readonly string RecognizerFileName = Path.Combine("DraftRecognizer", "DraftRecognizer.Console.exe");
 
         private static readonly ILog Logger = LogManager.GetLogger(typeof(DraftSearchIndex));
         private readonly string _recognizerExePath;
