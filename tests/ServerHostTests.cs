@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using DraftRecognizer.Common;
 using DraftSearch.Console;
@@ -32,8 +33,16 @@ namespace DraftSearch.Tests
 
     public class ServerHostTests : IClassFixture<ServerHostFixture>
     {
+        /// <summary>
+        /// The server closes the pipe just after it answers, then listens anew. Off Windows a client
+        /// that connects in between is reset, which the one-shot client, a new process each time,
+        /// never meets; commands sent back to back from one test process wait for the new pipe.
+        /// </summary>
+        private static void WaitForThePipeToListenAgain() => Thread.Sleep(200);
+
         private static string Run(RecordingOutput output, params string[] args)
         {
+            WaitForThePipeToListenAgain();
             var serviceController = new ServiceControllerFactory().GetServiceController("PilotDraftSearchServer");
             using (var controller = new CommandsController("DraftSearch", new CommandSender(output), output, serviceController))
             {
@@ -47,6 +56,7 @@ namespace DraftSearch.Tests
 
         private static string SendToServer(string commandName)
         {
+            WaitForThePipeToListenAgain();
             var output = new RecordingOutput();
             new CommandSender(output).SendToServer(new PipeCommand { CommandName = commandName });
             return output.Text;
