@@ -130,27 +130,33 @@ namespace DraftSearch.Tests
         }
 
         [Fact]
-        public async Task TheSearchCommandEnqueuesASearchThatPublishesFailedWhenTheRecognizerCannotRun()
+        public async Task EachSearchCommandEnqueuesASearchThatPublishesFailedWhenTheRecognizerCannotRun()
         {
             using (var connected = new ConnectedServer())
             {
-                var requestId = Guid.NewGuid();
                 var request = new DraftSearchRequest { RayAngles = new List<double> { 0, 90 }, AngularTolerance = 3, PageSize = 10 };
+                // A failed run must not leave the one search pipe listening for the next search.
+                foreach (var requestId in new[] { Guid.NewGuid(), Guid.NewGuid() })
+                {
+                    await connected.Documents.InvokeCommand("PilotDraftSearch.Search", requestId,
+                        Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(request)));
 
-                await connected.Documents.InvokeCommand("PilotDraftSearch.Search", requestId,
-                    Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(request)));
+                    var job = Assert.Single(connected.Enqueued("search"), j => requestId.Equals(j.Args[1]));
+                    Assert.Equal("Search", job.Method.Name);
+                    Assert.Equal(new List<double> { 0, 90 }, ((DraftSearchRequest) job.Args[0]).RayAngles);
+                    Assert.Equal(3, ((DraftSearchRequest) job.Args[0]).AngularTolerance);
 
-                var job = Assert.Single(connected.Enqueued("search"));
-                Assert.Equal("Search", job.Method.Name);
-                Assert.Equal(new List<double> { 0, 90 }, ((DraftSearchRequest) job.Args[0]).RayAngles);
-                Assert.Equal(3, ((DraftSearchRequest) job.Args[0]).AngularTolerance);
-                Assert.Equal(requestId, job.Args[1]);
+                    job.Method.Invoke(connected.Index, job.Args.ToArray());
 
-                job.Method.Invoke(connected.Index, job.Args.ToArray());
-
-                Assert.True(connected.Documents.TryGetCommandResult(requestId, out var result, out var data));
-                Assert.Equal(ServerCommandResult.Failed, result);
-                Assert.Null(data);
+                    // The pipe's callback publishes from another thread.
+                    ServerCommandResult result = default;
+                    byte[] data = null;
+                    var deadline = DateTime.UtcNow.AddSeconds(10);
+                    while (!connected.Documents.TryGetCommandResult(requestId, out result, out data) && DateTime.UtcNow < deadline)
+                        Thread.Sleep(20);
+                    Assert.Equal(ServerCommandResult.Failed, result);
+                    Assert.Null(data);
+                }
             }
         }
 

@@ -94,9 +94,10 @@ namespace DraftSearch.Server.Processor
             }
             catch (Exception)
             {
-                // The requester always receives a result; a failed recognizer run is published as
-                // Failed with no payload.
-                _remoteCommandsApi.PublishCommandResults(prs.RequestId, null, ServerCommandResult.Failed);
+                // Closing ends the pending wait, so the next search can open the pipe again; the
+                // callback then finds the pipe not connected and publishes Failed with no payload,
+                // the requester's one result.
+                pipe.Close();
             }
         }
 
