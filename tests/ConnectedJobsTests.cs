@@ -167,9 +167,12 @@ namespace DraftSearch.Tests
             var withFiles = ConnectedServer.Drawing(2, "notes.txt", "b.dwfx");
             var pdfOnly = ConnectedServer.Drawing(2, "c.pdf");
             var folder = ConnectedServer.Drawing(3, "d.xps");
+            // A drawing whose file cannot be downloaded is skipped, and the rest are still added.
+            var missing = ConnectedServer.Drawing(1, "e.xps");
             using (var connected = new ConnectedServer(documents =>
                    {
                        documents.AddType(1, "File", false);
+                       documents.AddObject(missing);
                        documents.AddType(2, "Drawing", true);
                        documents.AddType(3, "Folder", false);
                        documents.AddObject(file, new byte[] { 1 });

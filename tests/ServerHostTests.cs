@@ -1,11 +1,13 @@
 using System;
 using System.Net;
 using System.Net.Http;
+using System.IO.Pipes;
 using System.Threading;
 using System.Threading.Tasks;
 using DraftRecognizer.Common;
 using DraftSearch.Console;
 using DraftSearch.Console.Pipe;
+using DraftSearch.Server.Pipe;
 using Microsoft.AspNetCore.Hosting;
 using Xunit;
 
@@ -75,6 +77,20 @@ namespace DraftSearch.Tests
         [Fact]
         public void VersionIsAnsweredByTheServerOverThePipe()
         {
+            Assert.StartsWith("Pilot-DraftSearch-Server version is: ", Run("--version"));
+        }
+
+        [Fact]
+        public void TextThatIsNotACommandIsAnsweredAndThePipeListensAgain()
+        {
+            WaitForThePipeToListenAgain();
+            using (var pipe = new NamedPipeClientStream(".", PipeName.PIPE_NAME, PipeDirection.InOut))
+            {
+                pipe.Connect(1000);
+                var stream = new StreamString(pipe);
+                stream.SendCommand("not a command");
+                Assert.Contains("Unexpected character", stream.ReadAnswer());
+            }
             Assert.StartsWith("Pilot-DraftSearch-Server version is: ", Run("--version"));
         }
 

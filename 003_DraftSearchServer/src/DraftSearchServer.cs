@@ -118,8 +118,16 @@ namespace DraftSearch.Server
                     foreach (var entity in descriptors)
                     {
                         // Each object is processed synchronously here, so large databases make
-                        // this call slow; failures are logged, not rethrown.
-                        _changeProcessor.Process(ChangeType.Added, entity);
+                        // this call slow; an object that fails is logged and the rest are still
+                        // added.
+                        try
+                        {
+                            _changeProcessor.Process(ChangeType.Added, entity);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Error($"Reindex error for object {entity.Id}", ex);
+                        }
                     }
                 }
 

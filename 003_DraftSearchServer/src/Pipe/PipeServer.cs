@@ -78,11 +78,14 @@ internal class PipeServer : IPipeServer
             if (!pipeServer.IsConnected) return;
             _pipeStream = new StreamString(pipeServer);
             var stringData = _pipeStream.ReadAnswer();
+            PipeCommand command;
             try
             {
                 // The command is read before the permission check, and it runs only if the
-                // impersonated user passes the admin check.
+                // impersonated user passes the admin check; text that is not a command is answered
+                // with the parser's error like a refused check.
                 _pipeStreamSecurity.CheckPermissions(pipeServer.GetImpersonationUserName());
+                command = JsonConvert.DeserializeObject<PipeCommand>(stringData);
             }
             catch (Exception ex)
             {
@@ -90,7 +93,6 @@ internal class PipeServer : IPipeServer
                 return;
             }
 
-            var command = JsonConvert.DeserializeObject<PipeCommand>(stringData);
             await _listener.ProcessCommand(command);
             pipeServer.EndWaitForConnection(iar);
         }

@@ -29,9 +29,9 @@ public class PipeStreamSecurity
             // The group is found by its well-known SID, so localized group names still resolve.
             var sid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
             var adminGroupName = sid.Translate(typeof(NTAccount)).Value;
-            // The substring keeps the leading backslash, e.g. "BUILTIN\\Administrators" gives
-            // "\\Administrators".
-            var shortName = adminGroupName.Substring(adminGroupName.LastIndexOf("\\", StringComparison.Ordinal));
+            // The substring drops the domain and its backslash, e.g. "BUILTIN\\Administrators" gives
+            // "Administrators".
+            var shortName = adminGroupName.Substring(adminGroupName.LastIndexOf("\\", StringComparison.Ordinal) + 1);
 
             using (var group = machineDirectoryEntry.Children.Find(shortName, "group"))
             {

@@ -192,7 +192,7 @@ namespace DraftSearch.Server.Processor
             var startInfo = new ProcessStartInfo(_recognizerExePath);
             foreach (var arg in args)
                 startInfo.ArgumentList.Add(arg ?? string.Empty);
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo = startInfo
             };
