@@ -112,7 +112,8 @@ namespace PilotSearcher.SQL
             highIndex = 33;
           for (int i = 0; i < highIndex - 31; i++)
             result |= (1 << i);
-          highIndex = 0;
+          // The sectors from lowIndex up to the top bit are still set by the loop below.
+          highIndex = 32 - 1;
         }
         for (int i = lowIndex; i <= highIndex; i++)
           result |= (1 << i);

@@ -92,9 +92,9 @@ namespace PilotSearcher.SQL
     public static bool AddConnection(string iDatabase, string iPath)
     {
       ResetErrors();
-      // Any earlier connection under this name is closed first. The object is reused and opened
-      // again with the new path only if it was still in the list.
-      CloseConnection(iDatabase);
+      // Any earlier connection under this name is closed and removed first, so the name is opened
+      // again with the new path.
+      RemoveConnection(iDatabase);
       return OpenConnection(iDatabase, iPath);
     }
 
