@@ -21,8 +21,7 @@ namespace DraftRecognizer.Utilities
 
         public void Reset()
         {
-            // _segments is static and shared by every instance, so clearing it affects all
-            // hierarchies; BuildHierarchy afterwards would throw.
+            // BuildHierarchy afterwards would throw, since the segments are cleared too.
             _segments = null;
             _allBoxes.Clear();
         }
@@ -36,7 +35,7 @@ namespace DraftRecognizer.Utilities
 
             Stack<BoundingBoxItem> worklist =
                 new Stack<BoundingBoxItem>(_segments.Count / _minCountToSplit + 1);
-            BoundingBoxItem root = new BoundingBoxItem(null, map);
+            BoundingBoxItem root = new BoundingBoxItem(null, map, _segments, _tolerance);
             _allBoxes.Add(root);
             worklist.Push(root);
             while (worklist.Count > 0)
@@ -70,9 +69,15 @@ namespace DraftRecognizer.Utilities
             public List<int> SegmentIdx;
             public readonly BoundingBoxItem Parent;
 
-            public BoundingBoxItem(BoundingBoxItem iParent, List<int> iMap)
+            // The hierarchy's segments and tolerance, handed down from the root to every child.
+            private readonly List<DraftSegment> _segments;
+            private readonly double _tolerance;
+
+            public BoundingBoxItem(BoundingBoxItem iParent, List<int> iMap, List<DraftSegment> iSegments, double iTolerance)
             {
                 Parent = iParent;
+                _segments = iSegments;
+                _tolerance = iTolerance;
                 Refresh(iMap);
             }
 
@@ -162,9 +167,9 @@ namespace DraftRecognizer.Utilities
                     return false; // can not split
 
                 if (childMap0.Count != 0)
-                    oChild0 = new BoundingBoxItem(this, childMap0);
+                    oChild0 = new BoundingBoxItem(this, childMap0, _segments, _tolerance);
                 if (childMap1.Count != 0)
-                    oChild1 = new BoundingBoxItem(this, childMap1);
+                    oChild1 = new BoundingBoxItem(this, childMap1, _segments, _tolerance);
 
                 Refresh(parentMap);
                 return true;
@@ -177,11 +182,10 @@ namespace DraftRecognizer.Utilities
         }
 
         /// <summary>
-        /// Static so nested BoundingBoxItem can reach them; two hierarchies built together
-        /// overwrite each other's segments and tolerance.
+        /// Each hierarchy keeps its own segments and tolerance; its boxes get them at construction.
         /// </summary>
-        private static List<DraftSegment> _segments;
-        private static double _tolerance;
+        private List<DraftSegment> _segments;
+        private double _tolerance;
         private List<BoundingBoxItem> _allBoxes;
 
         #region Iterator

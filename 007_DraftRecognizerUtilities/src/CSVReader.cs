@@ -93,8 +93,8 @@ namespace DraftRecognizer.Utilities
                 return null;
 
             string[] pr = sections[3].Split(':', ',');
-            // The Pr section must contain ':' or ',', otherwise pr[1] is out of range.
-            if (!double.TryParse(pr[1], numberFormat, CultureInfo.InvariantCulture.NumberFormat, out node.Probability))
+            // A Pr section with no ':' and no ',' holds no value.
+            if (pr.Length < 2 || !double.TryParse(pr[1], numberFormat, CultureInfo.InvariantCulture.NumberFormat, out node.Probability))
             {
                 oErrMsg = $"Probability is not a number.";
                 return null;
@@ -131,9 +131,9 @@ namespace DraftRecognizer.Utilities
             // F gives two decimals, so values are rounded on save and reload does not return them
             // exactly.
             ioBuilder.AppendFormat(CultureInfo.InvariantCulture, "Centre: {0:F}, {1:F}; ", iCenter.X, iCenter.Y);
-            ioBuilder.Append("Rays: ");
-            // The last ray ends the section with "; ". Without rays, "Rays: " is followed straight
-            // by "Box:", and the line no longer splits into four sections.
+            // The last ray ends the section with "; ". Without rays the section is "Rays; ", which
+            // has no ':' and so loads as no rays.
+            ioBuilder.Append(iRays.Count == 0 ? "Rays; " : "Rays: ");
             for (int i = 0; i < iRays.Count; i++)
                 if (i == iRays.Count - 1)
                     ioBuilder.AppendFormat(CultureInfo.InvariantCulture, "{0:F}; ", iRays[i]);

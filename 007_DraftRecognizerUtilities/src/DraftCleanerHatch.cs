@@ -112,7 +112,12 @@ namespace DraftRecognizer.Utilities
             lstGroup.Add(lstOthers[i]);
             idxNext = i;
           }
-          else lstGroup.Add(lstOthers[idxNext]);
+          else
+          {
+            // Every later segment fit better, so the last one is the best fit.
+            idxNext = i - 1;
+            lstGroup.Add(lstOthers[idxNext]);
+          }
         }
 
         // Only runs of at least _minNbHatches segments count as hatching. Their members are taken
@@ -122,6 +127,8 @@ namespace DraftRecognizer.Utilities
           oGroups.Add(new List<DraftSegment>(lstGroup.Count));
           oGroups[oGroups.Count - 1].AddRange(lstGroup);
           lstOthers.RemoveAll(x => lstGroup.Contains(x));
+          // The group began at idx, so the next segment has moved into idx.
+          idx--;
         }
       }
     }
@@ -229,7 +236,7 @@ namespace DraftRecognizer.Utilities
         }
 
         double avg = 0;
-        for (int i = idx0; i < idx1; i++) avg += group[i].Length;
+        for (int i = idx0; i <= idx1; i++) avg += group[i].Length;
         avg /= idx1 - idx0 + 1;
         avg *= 2;
 
@@ -250,6 +257,8 @@ namespace DraftRecognizer.Utilities
           {
             if (start > 0) result.Add(group.GetRange(0, start));
             group.RemoveRange(0, finish + 1);
+            // The rest of the group has moved to the front, so the scan starts over.
+            idx2 = -1;
           }
 
           start = -1;

@@ -108,7 +108,7 @@ namespace DraftRecognizer.Utilities
       foreach (var seg in _segments)
       {
         if (iSeg.Id == seg.Id) continue;
-        if (_removedVertical.Contains(iSeg)) continue;
+        if (_removedVertical.Contains(seg)) continue;
 
         if (iSeg.IsIntersected(seg))
         {
@@ -137,7 +137,7 @@ namespace DraftRecognizer.Utilities
       foreach (var seg in _segments)
       {
         if (iSeg.Id == seg.Id) continue;
-        if (_removedVertical.Contains(iSeg)) continue;
+        if (_removedVertical.Contains(seg)) continue;
 
         if (iSeg.IsIntersected(seg))
         {

@@ -296,9 +296,10 @@ namespace DraftRecognizer.Utilities
                     continue;
                 for (int j = 0; j < oCirclePoints.Count; j++)
                 {
-                    // The ignore index is -1, so a circle point may also hit its own component.
+                    // The component's own index is ignored: its circle points lie inside its own box,
+                    // so the ray would always hit it first.
                     int nComp = FindComponentOnRay(
-                        ioComponents, -1, oCirclePoints[j],
+                        ioComponents, i, oCirclePoints[j],
                         oCircleNormals[j],
                         out double time);
 

@@ -458,12 +458,12 @@ namespace DraftRecognizer.Utilities
                         idxPoly1 = iPoly1.NextIndex(idxPoly1);
                     else
                     {
-                        // Collinear edges: the endpoints are projected onto dir0, and every
-                        // endpoint that falls within the other edge is collected as an overlap
-                        // point.
+                        // Collinear edges: the endpoints are projected onto dir0, as lengths along
+                        // it, and every endpoint that falls within the other edge is collected as
+                        // an overlap point.
                         double lenDir0 = dir0.Length;
-                        double s0 = dir0 * (buffer[1, 0] - buffer[0, 0]);
-                        double s1 = dir0 * (buffer[1, 1] - buffer[0, 0]);
+                        double s0 = dir0 * (buffer[1, 0] - buffer[0, 0]) / lenDir0;
+                        double s1 = dir0 * (buffer[1, 1] - buffer[0, 0]) / lenDir0;
                         lstDouble.Clear();
                         if (s0 * s1 <= 0)
                             lstDouble.Add(buffer[0, 0]);
@@ -574,7 +574,7 @@ namespace DraftRecognizer.Utilities
             for (int i = 2; i < _lstPoints.Count; i++)
             {
                 var Vec1 = _lstPoints[i] - _lstPoints[0];
-                area += Vec0 * Vec1;
+                area += Vector.CrossProduct(Vec0, Vec1);
                 Vec0 = Vec1;
             }
             return Math.Abs(area / 2);

@@ -537,7 +537,8 @@ namespace DraftRecognizer.Utilities
             double _oRelLen0, _oRelLen1;
             IntersectSegments(iSeg0, iSeg1, out _oRelLen0, out _oRelLen1);
 
-            return iSeg0.P0 + _oRelLen0 * iSeg0.Dir;
+            // _oRelLen0 is a fraction of the length, and Dir is normalised.
+            return iSeg0.P0 + _oRelLen0 * iSeg0.Length * iSeg0.Dir;
         }
 
         // Сквозные координаты

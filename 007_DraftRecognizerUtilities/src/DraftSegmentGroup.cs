@@ -519,6 +519,8 @@ namespace DraftRecognizer.Utilities
         public void SetExpandedBoundingBox(double iK)
         {
             _expanded = iK;
+            // The cached expanded box is rebuilt with the new stretch on its next read.
+            _boxExt.Clear();
         }
 
     }

@@ -87,7 +87,8 @@ namespace DraftRecognizer.Utilities
                 if (Math.Abs(segAngle) < limitAcuteAngle || Math.Abs(segAngle) > 180 - limitSameAngle)
                     continue;
 
-                double segDif = Math.Abs(segAngle - bestAcuteAngle);
+                // Turns either way are scored alike, as they are rejected alike above.
+                double segDif = Math.Abs(Math.Abs(segAngle) - bestAcuteAngle);
 
                 if (segDif < minDif)
                 {
@@ -268,14 +269,13 @@ namespace DraftRecognizer.Utilities
                         continue;
 
                     prod0 = Math.Abs(op1 * candidateSeg1.Thickness);
-                    // Bug: critEnd0 keeps accumulating across the inner loop, so the score grows
-                    // with each accepted candidate on the other side.
-                    critEnd0 += prod0 / Math.Max(1, dis1);
+                    // Each pair is scored afresh: the first side's score plus this candidate's.
+                    double critPair = critEnd0 + prod0 / Math.Max(1, dis1);
 
-                    if (critEnd0 <= posCriteria)
+                    if (critPair <= posCriteria)
                         continue;
 
-                    posCriteria = critEnd0;
+                    posCriteria = critPair;
                     iItem.segment[2, 0] = segIdx;
                     iItem.segment[2, 1] = otherIdx;
                     iItem.node[2, 0] = first0 ? _graph.getSegmentNode1(segIdx) : _graph.getSegmentNode0(segIdx);
@@ -358,13 +358,13 @@ namespace DraftRecognizer.Utilities
         }
 
         /// <summary>
-        /// The comparison is signed, so any negative angle also passes.
+        /// The two directions pass when they differ by less than limitSameAngle either way.
         /// </summary>
         protected bool checkLastAngle(int iNode0, int iNode1, int iNode2, int iNode3)
         {
             double angle = getAngle(iNode0, iNode1, iNode2, iNode3);
 
-            return (angle < limitSameAngle);
+            return (Math.Abs(angle) < limitSameAngle);
         }
 
         #endregion

@@ -7,10 +7,8 @@ namespace DraftRecognizer.Utilities
 	public class GraphNode
 	{
         /// <summary>
-        /// A [ThreadStatic] initializer runs only on the first thread, so _comparer is null on
-        /// other threads. BinarySearch then falls back to exact comparison.
+        /// Shared by every thread; it holds no state of its own.
         /// </summary>
-        [ThreadStatic]
         static GraphNode.AngleComparer _comparer = new AngleComparer();
 
         /// <summary>

@@ -111,7 +111,7 @@ namespace DraftRecognizer.Utilities
         /// <summary>
         /// Creates incidence graph using fast union-find algorithm
         /// </summary>
-        public void createGraph()
+        public virtual void createGraph()
         {
             // The graph is built once; a second call returns at once, so segments added afterwards
             // are ignored.
@@ -555,10 +555,9 @@ namespace DraftRecognizer.Utilities
                         if (d < dmax)
                         {
                             dmax = d;
-                            // The node is looked up from the segment tables rather than cpx.Node;
-                            // in IncidenceGraph3 the /2 and %2 decoding does not match its
-                            // 3-per-segment point indices.
-                            idx = ((cpx.Idx % 2) == 1) ? getSegmentNode1(cpx.Idx / 2) : getSegmentNode0(cpx.Idx / 2);
+                            // The point's own node, which each graph sets whatever its point
+                            // numbering.
+                            idx = cpx.Node;
                         }
                     }
                 }
@@ -825,7 +824,7 @@ namespace DraftRecognizer.Utilities
         /// <summary>
         /// Creates Incidence graph by creating a 3-part graph, nodes are structured this way: 3 * NbVertex | 2 * NbIntersection | 1 *  Middle intersection points
         /// </summary>
-        public void createGraph()
+        public override void createGraph()
         {
             if (_nodes.Count > 0)
             {
@@ -900,6 +899,7 @@ namespace DraftRecognizer.Utilities
             for (int i = 0; i < _segments.Count; i++)
             {
                 _segmentNodeE[i] = _nodes.Count;
+                _points[3 * i + 2].Node = _nodes.Count;
                 _nodes.Add(new List<int>());
             }
 
@@ -944,12 +944,11 @@ namespace DraftRecognizer.Utilities
             {
                 int p0 = nodesLink.Key;
                 int p1 = nodesLink.Value;
-                // After the compress pass above, a vertex point's parent is either its root's mark
-                // or, for a root, its own mark, so -(parent)-1 gives its node.
-                int node0 = IsEdgePoint(p0) ? (_firstEdgeNode + p0 / 3) : (-(parents[p0]) - 1);
-                int node1 = IsEdgePoint(p1) ? (_firstEdgeNode + p1 / 3) : (-(parents[p1]) - 1);
-                // A pair is kept only when both ends resolve to a node; a non-negative parent
-                // would give a negative index here.
+                // A vertex point's node was set in the numbering pass above, for roots and the
+                // rest of their groups alike.
+                int node0 = IsEdgePoint(p0) ? (_firstEdgeNode + p0 / 3) : _points[p0].Node;
+                int node1 = IsEdgePoint(p1) ? (_firstEdgeNode + p1 / 3) : _points[p1].Node;
+                // A pair is kept only when both ends resolve to a node.
                 if (node0 >= 0 && node1 >= 0)
                 {
                     // Links are stored crosswise: each node gets the other side's point index, so
@@ -958,6 +957,9 @@ namespace DraftRecognizer.Utilities
                     _nodes[node1].Add(p0);
                 }
             }
+
+            // Kept by point index until here; getClosestNode searches the points in X order.
+            _points.Sort(new PointItemCompareX());
         }
 
         protected int GetMarkedRoot(List<int> iParents, int idx)

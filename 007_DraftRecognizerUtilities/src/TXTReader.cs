@@ -30,10 +30,9 @@ namespace DraftRecognizer.Utilities
     #region Open/Save File
 
     /// <summary>
-    /// Upper bound of numbers per data line; a line with more than five numbers makes the parse
-    /// index run past the buffer and throw.
+    /// Upper bound of numbers per data line: at most three fields of two numbers each.
     /// </summary>
-    private const int _maxValues = 5;
+    private const int _maxValues = 6;
     #region Private Fields
 
     private DraftParser _parser;
@@ -63,8 +62,8 @@ namespace DraftRecognizer.Utilities
       }
 
       eSection currentSection = eSection.None;
-      // One buffer for the whole file and never cleared, so a short or unparsable line reuses
-      // numbers left over from the previous line.
+      // One buffer for the whole file, cleared for each data line, so a number a line does not
+      // give reads as 0.
       double[] values = new double[_maxValues];
 
       for (int line = 0; line < cLines.Length; line++)
@@ -100,6 +99,7 @@ namespace DraftRecognizer.Utilities
           }
 
           int valueCounter = 0;
+          Array.Clear(values, 0, values.Length);
           foreach (string cValue in cValues)
           {
             string cPoint = cValue.Trim();
@@ -115,8 +115,8 @@ namespace DraftRecognizer.Utilities
                 // in the buffer.
                 continue;
               }
-              // The counter moves on even when parsing fails, so a bad number keeps its slot and
-              // later fields keep their positions.
+              // The counter moves on even when parsing fails, past both slots when the first fails,
+              // so a bad number keeps its slot and later fields keep their positions.
               if (Double.TryParse(XY[0],
                   NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite |
                   NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint |
@@ -130,6 +130,8 @@ namespace DraftRecognizer.Utilities
                     CultureInfo.InvariantCulture.NumberFormat, out values[valueCounter++]))
                   continue;
               }
+              else
+                valueCounter++;
               Errors.Add("Line " + (line + 1) + ": Wrong format; not a number.");
             }
             else

@@ -56,7 +56,11 @@ namespace DraftRecognizer.Utilities
       {
         if (_xpsDocument != null)
           _xpsDocument.Close();
+        if (_xpsPackage != null)
+          _xpsPackage.Close();
         _xpsPackage = null;
+        if (_xpsUri != null)
+          PackageStore.RemovePackage(_xpsUri);
         _xpsUri = null;
         _xpsDocument = null;
         _xpsSeqWriter = null;
@@ -222,23 +226,24 @@ namespace DraftRecognizer.Utilities
       Matrix fullTransform = iPath.RenderTransform.Value * iTr;
 
       foreach (var fig in geom.Figures)
+      {
+        // Each segment starts where the previous one ended, the first at the figure start.
+        Point prev = fig.StartPoint;
         foreach (var seg in fig.Segments)
         {
           var lineTo = seg as LineSegment;
           if (lineTo != null)
           {
-            // Each LineSegment is measured from the figure start, not from the previous segment's
-            // end.
-            AddSegment(fig.StartPoint, lineTo.Point, iPath.StrokeThickness,
+            AddSegment(prev, lineTo.Point, iPath.StrokeThickness,
                        fullTransform, color, ref nHorisontal, ref nVertical);
             nSegments++;
+            prev = lineTo.Point;
           }
           else
           {
             var polylineTo = seg as PolyLineSegment;
             if (polylineTo != null)
             {
-              Point prev = fig.StartPoint;
               foreach (Point p in polylineTo.Points)
               {
                 AddSegment(prev, p, iPath.StrokeThickness, fullTransform, color, ref nHorisontal, ref nVertical);
@@ -248,6 +253,7 @@ namespace DraftRecognizer.Utilities
             }
           }
         }
+      }
       //if mostly horizontal and vertical segments - no check
       if (nSegments == 0 || (nHorisontal + nVertical) / (double)nSegments > 0.5)
         return; 
@@ -394,7 +400,8 @@ namespace DraftRecognizer.Utilities
         ioWriter.WriteAttributeString("xmlns", "http://schemas.microsoft.com/xps/2005/06");
         ioWriter.WriteAttributeString("xml:lang", "en-US");
         WriteToFile(ioWriter, lstSegments);
-        if (_parser.Notes.Count > 0)
+        // Notes are written only when a font could be embedded for them.
+        if (_parser.Notes.Count > 0 && _xpsResources.ContainsKey("XpsFont"))
           WriteToFile(ioWriter, _parser.Notes, _xpsResources);
         ioWriter.WriteRaw("\r\n");
         ioWriter.WriteEndElement();
@@ -545,7 +552,7 @@ namespace DraftRecognizer.Utilities
       for (int i = 0; i < buffer.Length; i++)
         buffer[i] = Convert.ToByte(resourceName.Substring(i * 2, 2), 16);
 
-      using (FileStream fileStream = new FileStream(resource, FileMode.Open))
+      using (FileStream fileStream = new FileStream(resource, FileMode.Open, FileAccess.Read))
       {
 
         //read and XOR first 32/FONTOBFUSCATIONLENGTH bytes
