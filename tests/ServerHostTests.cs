@@ -81,7 +81,7 @@ namespace DraftSearch.Tests
         }
 
         [Fact]
-        public void TextThatIsNotACommandIsAnsweredAndThePipeListensAgain()
+        public void TextThatIsNotACommandOrAClientThatLeavesEarlyLeavesThePipeListening()
         {
             WaitForThePipeToListenAgain();
             using (var pipe = new NamedPipeClientStream(".", PipeName.PIPE_NAME, PipeDirection.InOut))
@@ -91,6 +91,15 @@ namespace DraftSearch.Tests
                 stream.SendCommand("not a command");
                 Assert.Contains("Unexpected character", stream.ReadAnswer());
             }
+            WaitForThePipeToListenAgain();
+            using (var pipe = new NamedPipeClientStream(".", PipeName.PIPE_NAME, PipeDirection.InOut))
+            {
+                pipe.Connect(1000);
+                new StreamString(pipe).SendCommand("{\"CommandName\":\"--version\"}");
+            }
+            WaitForThePipeToListenAgain();
+            using (var pipe = new NamedPipeClientStream(".", PipeName.PIPE_NAME, PipeDirection.InOut))
+                pipe.Connect(1000);
             Assert.StartsWith("Pilot-DraftSearch-Server version is: ", Run("--version"));
         }
 

@@ -23,21 +23,18 @@ namespace DraftSearch.Tests
         }
 
         [Fact]
-        public void CutsAPayloadPast65535BytesToThatMany()
+        public void CutsAPayloadPast65535BytesToWholeCharacters()
         {
             var stream = new MemoryStream();
             var message = new string('b', 40000);
 
             var written = new StreamString(stream).SendCommand(message);
 
-            Assert.Equal(80002, written);
-            Assert.Equal(65537, stream.Length);
-            Assert.Equal(new byte[] { 0xFF, 0xFF }, stream.ToArray()[..2]);
+            Assert.Equal(65536, written);
+            Assert.Equal(65536, stream.Length);
+            Assert.Equal(new byte[] { 0xFF, 0xFE }, stream.ToArray()[..2]);
             stream.Position = 0;
-            // 65535 bytes hold 32767 whole characters; the odd last byte decodes as a replacement.
-            var read = new StreamString(stream).ReadAnswer();
-            Assert.StartsWith(new string('b', 32767), read);
-            Assert.Equal(32768, read.Length);
+            Assert.Equal(new string('b', 32767), new StreamString(stream).ReadAnswer());
         }
     }
 }

@@ -47,11 +47,17 @@ namespace DraftRecognizer.Common
         public string ReadAnswer()
         {
             int len = 0;
+            int high = _ioStream.ReadByte();
+            int low = _ioStream.ReadByte();
+            // A peer that closes before the whole prefix arrives ends the stream.
+            if (high < 0 || low < 0)
+                throw new System.IO.EndOfStreamException();
             // High byte first, so the bytes 0x01 0x02 give 1*256 + 2 = 258.
-            len = _ioStream.ReadByte() * 256;
-            len += _ioStream.ReadByte();
+            len = high * 256;
+            len += low;
             var inBuffer = new byte[len];
-            _ioStream.Read(inBuffer, 0, len);
+            // A long message may arrive in parts, so reading goes on until all of it is here.
+            _ioStream.ReadExactly(inBuffer, 0, len);
             return _streamEncoding.GetString(inBuffer);
         }
 
@@ -59,11 +65,11 @@ namespace DraftRecognizer.Common
         {
             byte[] outBuffer = _streamEncoding.GetBytes(outString);
             int len = outBuffer.Length;
-            // Two bytes cannot carry more than 65535, so longer payloads are cut to that many
-            // bytes.
+            // Two bytes cannot carry more than 65535, so longer payloads are cut to 65534 bytes, an
+            // even count that splits no UTF-16 character.
             if (len > UInt16.MaxValue)
             {
-                len = (int) UInt16.MaxValue;
+                len = (int) UInt16.MaxValue - 1;
             }
             // For example, a 300-byte payload is sent as 0x01 followed by 0x2C.
             _ioStream.WriteByte((byte) (len/256));
@@ -73,7 +79,7 @@ namespace DraftRecognizer.Common
             // while the reader waits.
             _ioStream.Flush();
 
-            return outBuffer.Length + 2;
+            return len + 2;
         }
     }
 

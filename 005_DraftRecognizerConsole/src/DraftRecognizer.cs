@@ -47,9 +47,15 @@ namespace DraftRecognizer.Console
                 Log("Database: " + _databaseName + ". SQL error: " + SQLConnection.Errors, SQLConnection.Exception);
                 return;
             }
-            // If Update throws, RemoveConnection is skipped and the connection stays registered.
-            this.Update(filePath, objectId);
-            SQLConnection.RemoveConnection(_databaseName);
+            // The connection is removed even when Update throws.
+            try
+            {
+                this.Update(filePath, objectId);
+            }
+            finally
+            {
+                SQLConnection.RemoveConnection(_databaseName);
+            }
         }
 
         /// <summary>
@@ -85,6 +91,7 @@ namespace DraftRecognizer.Console
                 // Check errors
                 if (reader.Errors.Count != 0)
                 {
+                    Log($"Cannot load {iName}: {string.Join("; ", reader.Errors)}");
                     reader.Errors.Clear();
                     // Any load error abandons the whole file, so old index entries for this name
                     // are left untouched.
@@ -250,7 +257,7 @@ namespace DraftRecognizer.Console
             }
 
             // Save thumbnail
-            XPSReader writer = new XPSReader(iParser);
+            using XPSReader writer = new XPSReader(iParser);
             // For example, a box from (10,20) to (40,50) gives a 30×30 page.
             Vector subVector = node.Box[1] - node.Box[0];
             iParser.SetSize(subVector.X, subVector.Y);

@@ -25,7 +25,7 @@ namespace DraftSearch.Console.Pipe
             try
             {
                 var inputString = JsonConvert.SerializeObject(command);
-                var pipeClient = new NamedPipeClientStream(".", "pilot_draft_search_server", PipeDirection.InOut, PipeOptions.Asynchronous);
+                using var pipeClient = new NamedPipeClientStream(".", "pilot_draft_search_server", PipeDirection.InOut, PipeOptions.Asynchronous);
                 // Throws if the server is not listening within the timeout; the catch below turns
                 // that into an error line.
                 pipeClient.Connect(timeOut);

@@ -130,9 +130,9 @@ namespace DraftSearch.Console.Pipe
         {
             if (string.IsNullOrEmpty(arg))
                 return arg;
-            // Removes the first and last character when the first one is '[' or '{', without
-            // checking the last; a one-character "[" throws.
-            if (arg[0] == '[' || arg[0] == '{')
+            // Removes the first and last character when they are a matching pair of '[' and ']' or
+            // '{' and '}'.
+            if ((arg[0] == '[' && arg[arg.Length - 1] == ']') || (arg[0] == '{' && arg[arg.Length - 1] == '}'))
                 return arg.Substring(1, arg.Length - 2);
 
             return arg;

@@ -37,8 +37,17 @@ internal class PipeServer : IPipeServer
         {
             if (_isWaitingResponse && _pipeStream != null)
             {
-                _pipeStream.SendCommand(message);
-                Logger.InfoFormat("Pipe send message");
+                try
+                {
+                    _pipeStream.SendCommand(message);
+                    Logger.InfoFormat("Pipe send message");
+                }
+                catch (IOException ex)
+                {
+                    // The admin client left before its answer; the pipe is still closed and
+                    // listens anew below.
+                    Logger.Error("Pipe send message failed", ex);
+                }
             }
             _isWaitingResponse = false;
 
@@ -77,13 +86,13 @@ internal class PipeServer : IPipeServer
             _isWaitingResponse = true;
             if (!pipeServer.IsConnected) return;
             _pipeStream = new StreamString(pipeServer);
-            var stringData = _pipeStream.ReadAnswer();
             PipeCommand command;
             try
             {
                 // The command is read before the permission check, and it runs only if the
-                // impersonated user passes the admin check; text that is not a command is answered
-                // with the parser's error like a refused check.
+                // impersonated user passes the admin check; text that is not a command, or a
+                // client that leaves before sending one, is answered like a refused check.
+                var stringData = _pipeStream.ReadAnswer();
                 _pipeStreamSecurity.CheckPermissions(pipeServer.GetImpersonationUserName());
                 command = JsonConvert.DeserializeObject<PipeCommand>(stringData);
             }

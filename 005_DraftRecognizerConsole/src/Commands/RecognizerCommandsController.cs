@@ -87,7 +87,7 @@ namespace DraftRecognizer.Console.Commands
 
             // Connects as a client to the local pipe "draft_recognizer". Connect() waits with no
             // timeout until the server side exists.
-            NamedPipeClientStream client = new NamedPipeClientStream(".", "draft_recognizer", PipeDirection.InOut);
+            using NamedPipeClientStream client = new NamedPipeClientStream(".", "draft_recognizer", PipeDirection.InOut);
             client.Connect();
             StreamString ss = new StreamString(client);
             // Reads one JSON request and writes one JSON reply over the same pipe, then returns.
