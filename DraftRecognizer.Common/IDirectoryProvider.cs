@@ -58,7 +58,7 @@ namespace DraftRecognizer.Common
         /// </summary>
         public string GetIndexDatabasePath()
         {
-            var draftDatabaseDirectory = Path.Combine(GetDatabaseDirectory());
+            var draftDatabaseDirectory = GetDatabaseDirectory();
             return Path.Combine(draftDatabaseDirectory, "draftIndex.dbp");
         }
 

@@ -69,7 +69,7 @@ namespace DraftRecognizer.Common
             // even count that splits no UTF-16 character.
             if (len > UInt16.MaxValue)
             {
-                len = (int) UInt16.MaxValue - 1;
+                len = UInt16.MaxValue - 1;
             }
             // For example, a 300-byte payload is sent as 0x01 followed by 0x2C.
             _ioStream.WriteByte((byte) (len/256));
