@@ -23,6 +23,6 @@ namespace DraftSearch.Tests
 
         public string ReadLine() => Lines.Dequeue();
 
-        public ConsoleKeyInfo ReadKey(bool b) => Keys.Dequeue();
+        public ConsoleKeyInfo ReadKey(bool intercept) => Keys.Dequeue();
     }
 }

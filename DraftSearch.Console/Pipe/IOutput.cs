@@ -11,6 +11,6 @@ namespace DraftSearch.Console.Pipe
         void Write(string message = null);
         string ReadLine();
         
-        ConsoleKeyInfo ReadKey(bool b);
+        ConsoleKeyInfo ReadKey(bool intercept);
     }
 }

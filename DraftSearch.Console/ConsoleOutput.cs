@@ -26,9 +26,9 @@ namespace DraftSearch.Console
         /// <summary>
         /// A true value reads the key without echoing it, which the password prompt relies on.
         /// </summary>
-        public ConsoleKeyInfo ReadKey(bool b)
+        public ConsoleKeyInfo ReadKey(bool intercept)
         {
-            return System.Console.ReadKey(b);
+            return System.Console.ReadKey(intercept);
         }
     }
 }

@@ -246,8 +246,7 @@ namespace DraftSearch.Console.Pipe
             }
             else
             {
-                var args1 = args.Skip(1);
-                _serviceController.Start(args1.ToArray());
+                _serviceController.Start(args.Skip(1).ToArray());
             }
 
             _serviceController.WaitForStatus(ServiceControllerStatus.Running);

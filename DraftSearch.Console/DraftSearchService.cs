@@ -30,7 +30,7 @@ namespace DraftSearch.Console
         {
             var connectionLogger = new ConnectionLogger(Logger);
             _draftSearchServer = new DraftSearchServer(connectionLogger, directoryProvider, searchIndex);
-            _client = new Client(_draftSearchServer, "Pilot-DraftSearch-Server", directoryProvider);
+            _client = new Client(_draftSearchServer, ServerFriendlyName.SERVER_FRIENDLY_NAME, directoryProvider);
             _client.ConnectionStateMessage += ClientOnConnectionStateMessage;
             // The pipe service gets the same client and server, so pipe commands act on the live
             // connection.

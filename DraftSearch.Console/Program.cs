@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security;
+using DraftRecognizer.Common;
 using DraftSearch.Console.Pipe;
 using Microsoft.AspNetCore.Hosting;
 
@@ -40,7 +41,7 @@ namespace DraftSearch.Console
             var consoleOutput = new ConsoleOutput();
             var serviceControllerFactory = new ServiceControllerFactory();
             // Service name used by the Windows service controller.
-            var serviceController = serviceControllerFactory.GetServiceController("PilotDraftSearchServer");
+            var serviceController = serviceControllerFactory.GetServiceController(ServerFriendlyName.SERVICE_FRIENDLY_NAME);
             using (var commandsController = new CommandsController(appName, new CommandSender(consoleOutput), consoleOutput, serviceController))
             {
                 commandsController.RegisterCommands();

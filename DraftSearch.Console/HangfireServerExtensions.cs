@@ -7,7 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace DraftSearch.Console
 {
-    internal static class HangfireSeverExtensions
+    internal static class HangfireServerExtensions
     {
         /// <summary>
         /// Builds a temporary provider only to find the server directory, because the database path
