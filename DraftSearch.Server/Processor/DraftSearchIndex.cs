@@ -54,21 +54,21 @@ namespace DraftSearch.Server.Processor
             Logger.Info($"Add document {model.ObjectId}");
             // The model file is removed only after a successful run; a nonzero exit code throws
             // first, so the file stays.
-            RunCmd("--recognize", _directoryProvider.DatabaseName, model.FilePath, model.ObjectId.ToString());
+            RunCmd(CommandNames.RECOGNIZE_COMMAND_NAME, _directoryProvider.DatabaseName, model.FilePath, model.ObjectId.ToString());
             CleanupModel(model);
         }
 
         public void UpdateDocument(Model model)
         {
             Logger.Info($"Update document {model.ObjectId}");
-            RunCmd("--recognize", _directoryProvider.DatabaseName, model.FilePath, model.ObjectId.ToString());
+            RunCmd(CommandNames.RECOGNIZE_COMMAND_NAME, _directoryProvider.DatabaseName, model.FilePath, model.ObjectId.ToString());
             CleanupModel(model);
         }
 
         public void DeleteDocument(Model model)
         {
             Logger.Info($"Delete document {model.ObjectId}");
-            RunCmd("--delete", _directoryProvider.DatabaseName, model.ObjectId.ToString());
+            RunCmd(CommandNames.DELETE_COMMAND_NAME, _directoryProvider.DatabaseName, model.ObjectId.ToString());
             CleanupModel(model);
         }
 
@@ -80,17 +80,17 @@ namespace DraftSearch.Server.Processor
         {
             // The pipe name is fixed, so only one search pipe of this name can be listening at a
             // time.
-            var pipe = new NamedPipeServerStream("draft_recognizer", PipeDirection.InOut);
-            var prs = new SearchRequestState
+            var pipe = new NamedPipeServerStream(CommandNames.RECOGNIZER_PIPE_NAME, PipeDirection.InOut);
+            var requestState = new SearchRequestState
             {
                 Pipe = pipe,
                 RequestId = requestId,
                 Request = request
             };
-            pipe.BeginWaitForConnection(WaitForConnectionCallBack, prs);
+            pipe.BeginWaitForConnection(WaitForConnectionCallBack, requestState);
             try
             {
-                RunCmd("--search", _directoryProvider.DatabaseName);
+                RunCmd(CommandNames.SEARCH_COMMAND_NAME, _directoryProvider.DatabaseName);
             }
             catch (Exception)
             {
@@ -179,7 +179,7 @@ namespace DraftSearch.Server.Processor
         public void Clear()
         {
             Logger.Info("Clear index");
-            RunCmd("--clear_index", _directoryProvider.DatabaseName);
+            RunCmd(CommandNames.CLEAR_INDEX_COMMAND_NAME, _directoryProvider.DatabaseName);
         }
 
         /// <summary>

@@ -68,7 +68,7 @@ internal class PipeServer : IPipeServer
         return Task.Factory.StartNew(() =>
         {
             Logger.InfoFormat("Pipe server start");
-            _pipe = CreatePipeSerer();
+            _pipe = CreatePipeServer();
             Logger.InfoFormat("Pipe server wait connection");
             // The pipe itself is passed as the async state, so the callback gets the instance that
             // actually connected.
@@ -107,7 +107,7 @@ internal class PipeServer : IPipeServer
         }
     }
 
-    private NamedPipeServerStream CreatePipeSerer()
+    private NamedPipeServerStream CreatePipeServer()
     {
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
