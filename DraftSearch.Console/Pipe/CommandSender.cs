@@ -1,6 +1,7 @@
 using System;
 using System.IO.Pipes;
 using DraftRecognizer.Common;
+using DraftSearch.Server.Pipe;
 using Newtonsoft.Json;
 
 namespace DraftSearch.Console.Pipe
@@ -25,7 +26,7 @@ namespace DraftSearch.Console.Pipe
             try
             {
                 var inputString = JsonConvert.SerializeObject(command);
-                using var pipeClient = new NamedPipeClientStream(".", "pilot_draft_search_server", PipeDirection.InOut, PipeOptions.Asynchronous);
+                using var pipeClient = new NamedPipeClientStream(".", PipeName.PIPE_NAME, PipeDirection.InOut, PipeOptions.Asynchronous);
                 // Throws if the server is not listening within the timeout; the catch below turns
                 // that into an error line.
                 pipeClient.Connect(timeOut);
