@@ -16,7 +16,7 @@ namespace PilotSearcher.SQL
     /// Connections are keyed by the caller's database name, not by path. Each name appears at most
     /// once.
     /// </summary>
-    private static List<KeyValuePair<string, SQLiteConnection>> _bases = new List<KeyValuePair<string, SQLiteConnection>>();
+    private static List<KeyValuePair<string, SQLiteConnection>> _connections = new List<KeyValuePair<string, SQLiteConnection>>();
 
     const string _cmdConnect = "Data Source={0};";
     const string _msg_NoConnection = "Database connection failed";
@@ -38,10 +38,10 @@ namespace PilotSearcher.SQL
     /// </summary>
     private static SQLiteConnection GetConnection(string iDatabase)
     {
-      int index = _bases.FindIndex(x => x.Key == iDatabase);
+      int index = _connections.FindIndex(x => x.Key == iDatabase);
       if (index < 0)
         return null;
-      return _bases[index].Value;
+      return _connections[index].Value;
     }
 
     /// <summary>
@@ -55,9 +55,9 @@ namespace PilotSearcher.SQL
         //Create new
         conn = new SQLiteConnection(string.Format(_cmdConnect, iPath));
         // The name is checked again, so the same key is never added twice.
-        int index = _bases.FindIndex(x => x.Key == iDatabase);
+        int index = _connections.FindIndex(x => x.Key == iDatabase);
         if (index < 0)
-          _bases.Add(new KeyValuePair<string, SQLiteConnection>(iDatabase, conn));
+          _connections.Add(new KeyValuePair<string, SQLiteConnection>(iDatabase, conn));
       }
 
       try
@@ -100,18 +100,18 @@ namespace PilotSearcher.SQL
 
     public static void CloseConnections()
     {
-      for (int i = 0; i < _bases.Count; i++)
-        CloseConnection(_bases[i].Key);//Close
+      for (int i = 0; i < _connections.Count; i++)
+        CloseConnection(_connections[i].Key);//Close
       // The list is cleared only after every connection has been closed.
-      _bases.Clear();
+      _connections.Clear();
     }
 
     public static void RemoveConnection(string iDatabase)
     {
       CloseConnection(iDatabase);
-      int index = _bases.FindIndex(x => x.Key == iDatabase);
+      int index = _connections.FindIndex(x => x.Key == iDatabase);
       if (index >= 0)
-        _bases.RemoveAt(index);
+        _connections.RemoveAt(index);
     }
 
     internal static bool ApplyCommand(string iDatabase, string iScript)
