@@ -36,7 +36,7 @@ namespace DraftRecognizer.Console.Commands
 
             _commands.Add(new CommandParams
             {
-                Names = { "--recognize" },
+                Names = { CommandNames.RECOGNIZE_COMMAND_NAME },
                 Description = "Add specified document to draft index",
                 Function = RecognizeCommand,
                 Params = { "database id", "object id", "xps file path" }
@@ -44,7 +44,7 @@ namespace DraftRecognizer.Console.Commands
 
             _commands.Add(new CommandParams
             {
-                Names = { "--delete" },
+                Names = { CommandNames.DELETE_COMMAND_NAME },
                 Description = "Delete specified document to draft index",
                 Function = DeleteCommand,
                 Params = { "database id", "object id", "xps file path" }
@@ -52,7 +52,7 @@ namespace DraftRecognizer.Console.Commands
 
             _commands.Add(new CommandParams
             {
-                Names = { "--search" },
+                Names = { CommandNames.SEARCH_COMMAND_NAME },
                 Description = "Initialize pipe connection to process search request",
                 Function = SearchCommand,
                 Params = { "database id" }
@@ -60,7 +60,7 @@ namespace DraftRecognizer.Console.Commands
 
             _commands.Add(new CommandParams
             {
-                Names = { "--clear_index" },
+                Names = { CommandNames.CLEAR_INDEX_COMMAND_NAME },
                 Description = "Clear draft index",
                 Function = ClearIndex,
                 Params = { "database id" }
@@ -87,19 +87,19 @@ namespace DraftRecognizer.Console.Commands
 
             // Connects as a client to the local pipe "draft_recognizer". Connect() waits with no
             // timeout until the server side exists.
-            using NamedPipeClientStream client = new NamedPipeClientStream(".", "draft_recognizer", PipeDirection.InOut);
+            using NamedPipeClientStream client = new NamedPipeClientStream(".", CommandNames.RECOGNIZER_PIPE_NAME, PipeDirection.InOut);
             client.Connect();
-            StreamString ss = new StreamString(client);
+            StreamString pipeStream = new StreamString(client);
             // Reads one JSON request and writes one JSON reply over the same pipe, then returns.
-            var json = ss.ReadAnswer();
-            DraftSearchRequest dsr = JsonConvert.DeserializeObject<DraftSearchRequest>(json);
+            var json = pipeStream.ReadAnswer();
+            DraftSearchRequest searchRequest = JsonConvert.DeserializeObject<DraftSearchRequest>(json);
             var directoryProvider = new RecognizerDirectoryProvider
             {
                 DatabaseName = databaseName
             };
             Searcher searcher = new Searcher(directoryProvider);
-            var result = searcher.ProcessSearch(dsr);
-            ss.SendCommand(JsonConvert.SerializeObject(result));
+            var result = searcher.ProcessSearch(searchRequest);
+            pipeStream.SendCommand(JsonConvert.SerializeObject(result));
         }
 
         private void DeleteCommand(string[] args)

@@ -14,17 +14,17 @@ namespace DraftRecognizer.Console
     {
         private static void Main(string[] args)
         {
-            string app = Path.GetFileNameWithoutExtension(AppDomain.CurrentDomain.FriendlyName);
-            RecognizerCommandsController c = new RecognizerCommandsController(app, new ConsoleOutput());
+            string appName = Path.GetFileNameWithoutExtension(AppDomain.CurrentDomain.FriendlyName);
+            RecognizerCommandsController commandsController = new RecognizerCommandsController(appName, new ConsoleOutput());
             // Logging is configured before any command runs, so every command's failures reach
             // log4net.
             XmlConfigurator.Configure(new FileInfo("App.Config.xml"));
-            c.RegisterCommands();
+            commandsController.RegisterCommands();
             // False means no arguments or an unknown command name; only then is the help hint
             // printed.
-            if (!c.InvokeCommand(args))
+            if (!commandsController.InvokeCommand(args))
             {
-                System.Console.WriteLine("Type '" + app + " --help, -h, -?' for help.");
+                System.Console.WriteLine("Type '" + appName + " --help, -h, -?' for help.");
                 System.Console.WriteLine();
             }
         }
@@ -49,9 +49,9 @@ namespace DraftRecognizer.Console
                 return System.Console.ReadLine();
             }
 
-            public ConsoleKeyInfo ReadKey(bool b)
+            public ConsoleKeyInfo ReadKey(bool intercept)
             {
-                return System.Console.ReadKey(b);
+                return System.Console.ReadKey(intercept);
             }
         }
     }

@@ -96,20 +96,20 @@ namespace DraftRecognizer.Console
             parser.Settings.IgnoreRotation = searchRequest.AllowRotate;
 
             // Read data from database
-            if (!Node.Select(_directoryProvider.DatabaseName, node.Rays, eps, out var bases))
+            if (!Node.Select(_directoryProvider.DatabaseName, node.Rays, eps, out var candidates))
             {
                 Logger.Fatal("Database: " + _directoryProvider.DatabaseName + ". SQL error: " +
                              SQLConnection.Errors, SQLConnection.Exception);
                 return result;
             }
 
-            if (bases.Count == 0)
+            if (candidates.Count == 0)
             {
                 return result;
             }
             else
             {
-                parser.Nodes.AddRange(bases.Select(x => x.BuildGraphNode()));
+                parser.Nodes.AddRange(candidates.Select(x => x.BuildGraphNode()));
             }
 
             // Find
@@ -132,14 +132,14 @@ namespace DraftRecognizer.Console
             foreach (var idx in foundNodes)
             {
                 var item = new SearchResultItem();
-                item.DraftName = bases[idx - 1].DraftName;
-                item.ThumbName = bases[idx - 1].DraftName + ".node" + bases[idx - 1].NodeId;
+                item.DraftName = candidates[idx - 1].DraftName;
+                item.ThumbName = candidates[idx - 1].DraftName + ".node" + candidates[idx - 1].NodeId;
                 item.X = parser.Nodes[idx].Center.X;
                 item.Y = parser.Nodes[idx].Center.Y;
                 item.LeftUpX = parser.Nodes[idx].Box[0].X;
                 item.LeftUpY = parser.Nodes[idx].Box[0].Y;
                 item.Probability = parser.Nodes[idx].Probability;
-                item.ObjectId = Guid.Parse(bases[idx - 1].DraftGuid);
+                item.ObjectId = Guid.Parse(candidates[idx - 1].DraftGuid);
                 result.Found.Add(item);
             }
 

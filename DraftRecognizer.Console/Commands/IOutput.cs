@@ -10,6 +10,6 @@ namespace DraftRecognizer.Console.Commands
         void WriteLine(string message = null);
         void Write(string message = null);
         string ReadLine();
-        ConsoleKeyInfo ReadKey(bool b);
+        ConsoleKeyInfo ReadKey(bool intercept);
     }
 }

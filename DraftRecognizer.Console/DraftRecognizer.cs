@@ -164,7 +164,7 @@ namespace DraftRecognizer.Console
         private void DeleteInternal(Guid iGuid)
         {
             // The empty Guid is treated as "no object", and nothing is deleted.
-            if (iGuid.ToString() == Guid.Empty.ToString())
+            if (iGuid == Guid.Empty)
             {
                 return;
             }
@@ -188,11 +188,11 @@ namespace DraftRecognizer.Console
             }
 
             // A failure on one drawing's thumbnails is ignored so the rest still get removed.
-            foreach (string hash in names)
+            foreach (string draftName in names)
             {
                 try
                 {
-                    string name = Path.GetFileNameWithoutExtension(hash);
+                    string name = Path.GetFileNameWithoutExtension(draftName);
                     foreach (string fileName in Directory.GetFiles(_pathThumb, name + ".node" + "*.*"))
                     {
                         File.Delete(fileName);
@@ -215,20 +215,20 @@ namespace DraftRecognizer.Console
             GraphNode node = iParser.Nodes[idx];
 
             // Find component
-            int oId = 0;
+            int componentIdx = 0;
             // Exact floating point equality: a component matches only if all four bounds are
             // identical to the node box.
-            for (; oId < iParser.Components.Count; oId++)
-                if (node.Box[0].X == iParser.Components[oId].GetLeft() &&
-                    node.Box[0].Y == iParser.Components[oId].GetBottom() &&
-                    node.Box[1].X == iParser.Components[oId].GetRight() &&
-                    node.Box[1].Y == iParser.Components[oId].GetTop())
+            for (; componentIdx < iParser.Components.Count; componentIdx++)
+                if (node.Box[0].X == iParser.Components[componentIdx].GetLeft() &&
+                    node.Box[0].Y == iParser.Components[componentIdx].GetBottom() &&
+                    node.Box[1].X == iParser.Components[componentIdx].GetRight() &&
+                    node.Box[1].Y == iParser.Components[componentIdx].GetTop())
                 {
                     break;
                 }
 
             // If it componet wasn't found simply select required segments
-            var srcSeg = oId < iParser.Components.Count ? iParser.Components[oId].Segments : iParser.Segments.FindAll(x => node.IsIntersect(x));
+            var srcSeg = componentIdx < iParser.Components.Count ? iParser.Components[componentIdx].Segments : iParser.Segments.FindAll(x => node.IsIntersect(x));
 
             // Shift coordinates to 0 x 0 point
             Vector shift = new Point(0, 0) - node.Box[0];
