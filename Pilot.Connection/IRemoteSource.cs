@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Ascon.Pilot.DataClasses;
-using Ascon.Pilot.DataClasses;
 
 namespace Pilot.Connection
 {

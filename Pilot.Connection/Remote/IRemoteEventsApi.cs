@@ -1,5 +1,4 @@
 using Ascon.Pilot.DataClasses;
-using Ascon.Pilot.DataClasses;
 using Ascon.Pilot.Server.Api.Contracts;
 
 namespace Pilot.Connection.Remote

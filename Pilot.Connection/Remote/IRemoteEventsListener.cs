@@ -1,6 +1,5 @@
 using System;
 using Ascon.Pilot.DataClasses;
-using Ascon.Pilot.DataClasses;
 
 namespace Pilot.Connection.Remote
 {
