@@ -16,7 +16,7 @@ namespace DraftRecognizer.Utilities
         {
             // For a horizontal first segment, segments 0 and 2 give the Y extent and segments 1
             // and 3 the X extent; otherwise the roles swap.
-            if (iSeg0.IsHorisontal)
+            if (iSeg0.IsHorizontal)
             {
                 _p0 = new Point(Math.Min(Math.Min(iSeg1.P0.X, iSeg1.P1.X), Math.Min(iSeg3.P0.X, iSeg3.P1.X)),
                     Math.Min(Math.Min(iSeg0.P0.Y, iSeg0.P1.Y), Math.Min(iSeg2.P0.Y, iSeg2.P1.Y)));
@@ -107,7 +107,7 @@ namespace DraftRecognizer.Utilities
             // An inner box only compares P0 with the two opposite sides across the segment's
             // orientation, on the assumption that the segment is axis-parallel.
             double d0, d1;
-            if (iSeg.IsHorisontal)
+            if (iSeg.IsHorizontal)
             {
                 d0 = iSeg.P0.Y - _p0.Y;
                 d1 = _p1.Y - _p0.Y;

@@ -60,7 +60,7 @@ namespace DraftRecognizer.Utilities
     /// </summary>
     private static List<DraftSegment> GetIntersected(DraftSegment iSeg, List<DraftSegment> iOthers)
     {
-      if (iSeg.IsHorisontal) return iOthers.FindAll(x => IsIntersectedVH(x, iSeg, 1));
+      if (iSeg.IsHorizontal) return iOthers.FindAll(x => IsIntersectedVH(x, iSeg, 1));
       else return iOthers.FindAll(x => IsIntersectedVH(iSeg, x, 1));
     }
 
@@ -70,7 +70,7 @@ namespace DraftRecognizer.Utilities
     /// </summary>
     private static double GetDistanceVH(DraftSegment iSeg0, DraftSegment iSeg1)
     {
-      if (iSeg0.IsHorisontal) return Math.Abs(iSeg0.P0.Y - iSeg1.P0.Y);
+      if (iSeg0.IsHorizontal) return Math.Abs(iSeg0.P0.Y - iSeg1.P0.Y);
       else return Math.Abs(iSeg0.P0.X - iSeg1.P0.X);
     }
 
@@ -85,7 +85,7 @@ namespace DraftRecognizer.Utilities
 
       if (iBase != null)
         result.Sort((x, y) => GetDistanceVH(x, iBase).CompareTo(GetDistanceVH(y, iBase)));
-      else if (iSeg.IsHorisontal)
+      else if (iSeg.IsHorizontal)
         result.Sort((x, y) => x.P0.X.CompareTo(y.P0.X));
       else if (iSeg.IsVertical)
         result.Sort((x, y) => x.P0.Y.CompareTo(y.P0.Y));
@@ -162,15 +162,15 @@ namespace DraftRecognizer.Utilities
       {
         seg0 = lstStartSegs[lstStartSegs.Count - 1]; lstStartSegs.RemoveAt(lstStartSegs.Count - 1);
 
-        bool isHorisontal = seg0.IsHorisontal;
+        bool isHorizontal = seg0.IsHorizontal;
         // Removing the seed before the search keeps it from matching itself as the opposite side.
-        if (isHorisontal) _horizontal.RemoveAll(x => x.Id == seg0.Id);
+        if (isHorizontal) _horizontal.RemoveAll(x => x.Id == seg0.Id);
         else _vertical.RemoveAll(x => x.Id == seg0.Id);
 
-        if (isHorisontal) lstLines1 = GetSortedIntersected(null, seg0, _vertical);
+        if (isHorizontal) lstLines1 = GetSortedIntersected(null, seg0, _vertical);
         else lstLines1 = GetSortedIntersected(null, seg0, _horizontal);
 
-        if (isHorisontal)
+        if (isHorizontal)
           lstLines1.RemoveAll(x => _removedVertical.Contains(x));
         else
           lstLines1.RemoveAll(x => _removedHorizontal.Contains(x));
@@ -181,12 +181,12 @@ namespace DraftRecognizer.Utilities
         {
           DraftSegment seg1 = lstLines1[lstLines1.Count - 1];
 
-          if (isHorisontal)
+          if (isHorizontal)
             lstLines3 = GetSortedIntersected(seg0, seg1, _horizontal);
           else
             lstLines3 = GetSortedIntersected(seg0, seg1, _vertical);
 
-          if (isHorisontal)
+          if (isHorizontal)
             lstLines3.RemoveAll(x => _removedHorizontal.Contains(x));
           else
             lstLines3.RemoveAll(x => _removedVertical.Contains(x));
@@ -205,7 +205,7 @@ namespace DraftRecognizer.Utilities
               newBox = new BoundingBox(seg0, seg0a, seg0b, seg1, _sz.Width * _sz.Height);
               lstBox.Add(newBox);
 
-              if (isHorisontal)
+              if (isHorizontal)
               {
                 removed = GetIntersected(seg0, _vertical);
                 removed.AddRange(GetIntersected(seg0b, _vertical));
@@ -271,7 +271,7 @@ namespace DraftRecognizer.Utilities
 
       // The direction lists are rebuilt because _segments changed and the trace emptied both
       // lists.
-      _horizontal = _segments.FindAll(x => x.IsHorisontal);
+      _horizontal = _segments.FindAll(x => x.IsHorizontal);
       _vertical = _segments.FindAll(x => x.IsVertical);
     }
 
@@ -637,7 +637,7 @@ namespace DraftRecognizer.Utilities
       List<DraftSegment> oRemoved, List<SegmentOperation> oCutSegments)
     {
       DraftSegment objStart = iGraph.getSegment(iStartSeg);
-      if (!objStart.IsHorisontal && !objStart.IsVertical) return false;
+      if (!objStart.IsHorizontal && !objStart.IsVertical) return false;
       if (objStart.Length < _minCellSize) return false;
 
       oRemoved.Clear();
@@ -672,7 +672,7 @@ namespace DraftRecognizer.Utilities
     /// Builds a graph from all segments and collects arrows for every shaft. Deletions and cuts are
     /// applied only after the scan, so graph indices stay valid throughout.
     /// </summary>
-    public void RemoveArrowDimentions()
+    public void RemoveArrowDimensions()
     {
       IncidenceGraph3 g = new IncidenceGraph3();
       g.AddSegments(_segments);

@@ -19,7 +19,7 @@ namespace DraftRecognizer.Utilities
     public DraftCleaner(List<DraftSegment> ioSegments, Size iSize)
     {
       _segments = ioSegments;
-      _horizontal = _segments.FindAll(x => x.IsHorisontal);
+      _horizontal = _segments.FindAll(x => x.IsHorizontal);
       _vertical = _segments.FindAll(x => x.IsVertical);
       _removedHorizontal = new List<DraftSegment>();
       _removedVertical = new List<DraftSegment>();
@@ -110,7 +110,7 @@ namespace DraftRecognizer.Utilities
     public void RemoveDimensions()
     {
       List<DraftSegment> lstSmallGoodHorizontals = null;
-      List<DraftSegment> lstGoodHorisontals = null;
+      List<DraftSegment> lstGoodHorizontals = null;
       List<DraftSegment> lstSmallGoodVerticals = null;
       List<DraftSegment> lstBigGoodVerticals = null;
 
@@ -132,15 +132,15 @@ namespace DraftRecognizer.Utilities
         removed = SelectDiagonal(deg, _maxAngleHatchingDif);
 
         lstSmallGoodHorizontals = _removedHorizontal.FindAll(x => x.Length < _minCellSize);
-        lstGoodHorisontals = _removedHorizontal.FindAll(x => x.Length >= _minCellSize);
+        lstGoodHorizontals = _removedHorizontal.FindAll(x => x.Length >= _minCellSize);
         lstSmallGoodVerticals = _removedVertical.FindAll(x => x.Length < _minCellSize);
         lstBigGoodVerticals = _removedVertical.FindAll(x => x.Length >= _minCellSize);
 
-        if (lstGoodHorisontals.Count == 0 || lstBigGoodVerticals.Count == 0 || removed.Count == 0) continue;
+        if (lstGoodHorizontals.Count == 0 || lstBigGoodVerticals.Count == 0 || removed.Count == 0) continue;
 
         cutSegments.Clear();
         lstDiagonalPnt.Clear();
-        foreach (var segH in lstGoodHorisontals)
+        foreach (var segH in lstGoodHorizontals)
         {
           FindDimensionPatterns(segH, lstBigGoodVerticals, removed, cutSegments, lstDiagonalPnt);
         }

@@ -20,7 +20,7 @@ namespace DraftRecognizer.Utilities
 
       if (iText.FindIndex(y => y.IsUnderline(objStart)) < 0) return false;
 
-      if (!objStart.IsHorisontal || objStart.Length < _minCellSize) return false;
+      if (!objStart.IsHorizontal || objStart.Length < _minCellSize) return false;
 
       List<int> lstDim;
       int start = iGraph.getSegmentNode0(iStart);
@@ -42,7 +42,7 @@ namespace DraftRecognizer.Utilities
         var obj = iGraph.getSegment(idx);
         if (obj.IsVertical) continue;
 
-        if (obj.IsHorisontal) return false;
+        if (obj.IsHorizontal) return false;
 
         if (iGraph.getNodeNbSegments(iGraph.getSegmentNodeE(idx)) > 1)
         {
@@ -61,7 +61,7 @@ namespace DraftRecognizer.Utilities
           {
             oRemoved.Add(obj);
           }
-          else if (iGraph.GetNbVeticesInNode(node) != 2)
+          else if (iGraph.GetNbVerticesInNode(node) != 2)
           {
             oRemoved.Add(obj);
           }
@@ -162,12 +162,12 @@ namespace DraftRecognizer.Utilities
     {
       DraftSegment objStart = iGraph.getSegment(iStart);
 
-      if (!objStart.IsHorisontal || objStart.Length < _minCellSize) return false;
+      if (!objStart.IsHorizontal || objStart.Length < _minCellSize) return false;
 
       int start = iGraph.getSegmentNode0(iStart);
       int finish = iGraph.getSegmentNode1(iStart);
-      int nStart = iGraph.GetNbVeticesInNode(start);
-      int nFinish = iGraph.GetNbVeticesInNode(finish);
+      int nStart = iGraph.GetNbVerticesInNode(start);
+      int nFinish = iGraph.GetNbVerticesInNode(finish);
 
       if (nStart != 1 && nFinish != 1)
         return false;
@@ -236,13 +236,13 @@ namespace DraftRecognizer.Utilities
 
       DraftSegment objStart = iGraph.getSegment(iStart);
 
-      if (!objStart.IsHorisontal || objStart.Length < _minCellSize) return false;
+      if (!objStart.IsHorizontal || objStart.Length < _minCellSize) return false;
 
       int pnt0, pnt1;
       pnt0 = iGraph.getSegmentNode0(iStart);
       pnt1 = iGraph.getSegmentNode1(iStart);
-      var nd0 = iGraph.GetNbVeticesInNode(pnt0);
-      var nd1 = iGraph.GetNbVeticesInNode(pnt1);
+      var nd0 = iGraph.GetNbVerticesInNode(pnt0);
+      var nd1 = iGraph.GetNbVerticesInNode(pnt1);
       if ((nd0 != 1 || nd1 != 2) && (nd0 != 2 || nd1 != 1))
         return false;
 
@@ -271,7 +271,7 @@ namespace DraftRecognizer.Utilities
         var obj = iGraph.getSegment(idxArrow1);
 
         // doesn't check the intersections of horizontal remainigs
-        if (obj.IsHorisontal)
+        if (obj.IsHorizontal)
         {
           oRemoved.Add(obj);
           continue;
@@ -329,7 +329,7 @@ namespace DraftRecognizer.Utilities
     /// </summary>
     private bool CheckNotePattern4(int iStartSeg, int iStartNode, IncidenceGraph3 iGraph, List<DraftSegment> oRemoved)
     {
-      if (iGraph.GetNbVeticesInNode(iStartNode) < 3) return false;
+      if (iGraph.GetNbVerticesInNode(iStartNode) < 3) return false;
 
       DraftSegment objStart = iGraph.getSegment(iStartSeg);
       Point pStart = iGraph.getNodePoint(iStartNode);

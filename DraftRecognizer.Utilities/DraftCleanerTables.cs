@@ -21,7 +21,7 @@ namespace DraftRecognizer.Utilities
     /// </summary>
     public void RemoveTables(double iArea)
     {
-      _horizontal = _segments.FindAll(x => x.IsHorisontal && x.Length >= _minTableLength);
+      _horizontal = _segments.FindAll(x => x.IsHorizontal && x.Length >= _minTableLength);
       if (_horizontal.Count < _minTableLines) return;
       _vertical = _segments.FindAll(x => x.IsVertical && x.Length >= _maxWingSz);
       if (_vertical.Count < _minTableLines) return;
@@ -227,7 +227,7 @@ namespace DraftRecognizer.Utilities
     /// </summary>
     private static bool CheckLineDistance(DraftSegment iSeg0, DraftSegment iSeg1)
     {
-      if (iSeg0.IsHorisontal) return Math.Abs(iSeg0.P0.Y - iSeg1.P0.Y) > _minCellSize;
+      if (iSeg0.IsHorizontal) return Math.Abs(iSeg0.P0.Y - iSeg1.P0.Y) > _minCellSize;
       else return Math.Abs(iSeg0.P0.X - iSeg1.P0.X) > _minCellSize;
     }
   }

@@ -265,7 +265,7 @@ namespace DraftRecognizer.Utilities
                 DraftCleaner cleaner = new DraftCleaner(component.Segments, component.Size);
 
                 cleaner.RemoveDimensions();
-                cleaner.RemoveArrowDimentions();
+                cleaner.RemoveArrowDimensions();
                 cleaner.RemoveHatching();
                 cleaner.RemoveTables(this.Size.Width * this.Size.Height);
             }
@@ -462,7 +462,7 @@ namespace DraftRecognizer.Utilities
 
             // Probabilities are adjusted against the average component area computed in
             // BuildComponents, so BuildComponents must run before BuildNodes.
-            GraphNodePostprocessor.FixProbability(iComponent, _avgArea, nodes);
+            GraphNodePostProcessor.FixProbability(iComponent, _avgArea, nodes);
 
             this._allNodes.AddRange(nodes);
         }
@@ -543,7 +543,7 @@ namespace DraftRecognizer.Utilities
             // least as tall as it is wide is rotated.
             if (this._lstText.Count > 20)
             {
-                int hor = this._lstText.Sum(x => x.IsHorisontal ? 1 : 0);
+                int hor = this._lstText.Sum(x => x.IsHorizontal ? 1 : 0);
                 int ver = this._lstText.Sum(x => x.IsVertical ? 1 : 0);
                 if (ver > 2 * hor)
                 {
@@ -585,7 +585,7 @@ namespace DraftRecognizer.Utilities
         private void FilterTexts()
         {
             // Empty texts and texts that are not horizontal are discarded.
-            _lstText.RemoveAll(x => x.Count == 0 || !x.IsHorisontal);
+            _lstText.RemoveAll(x => x.Count == 0 || !x.IsHorizontal);
         }
 
         /// <summary>

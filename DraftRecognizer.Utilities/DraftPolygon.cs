@@ -59,16 +59,16 @@ namespace DraftRecognizer.Utilities
         /// With null vertices the region starts as the expanded box of the axis at iSegIdx.
         /// Otherwise the given points are used as they are, without copying.
         /// </summary>
-        public DraftPolygon(int iSegIdx, PointsSet iVetices)
+        public DraftPolygon(int iSegIdx, PointsSet iVertices)
         {
-            if (iVetices == null)
+            if (iVertices == null)
             {
                 _lstPoints = new PointsSet(4);
                 _lstPoints.AddRange(Axes[iSegIdx].ExpandedBox);
             }
             else
             {
-                _lstPoints = iVetices;
+                _lstPoints = iVertices;
             }
 
             _lstSegments = new List<int>();
@@ -151,7 +151,7 @@ namespace DraftRecognizer.Utilities
 
             newNode.Weight = Weight;
             newNode.Probability = Probability;
-            newNode.Probability *= GraphNodePostprocessor.FixProbability(newNode);
+            newNode.Probability *= GraphNodePostProcessor.FixProbability(newNode);
 
             return newNode;
         }

@@ -54,7 +54,7 @@ namespace DraftRecognizer.Utilities
         /// Angle lies in [0, 180] because P0 is the lower point, so horizontal means within 2
         /// degrees of 0 or of 180.
         /// </summary>
-        public bool IsHorisontal { get { return _angle <= 2.0 || _angle >= (180.0 - 2.0); } }
+        public bool IsHorizontal { get { return _angle <= 2.0 || _angle >= (180.0 - 2.0); } }
         public bool IsVertical { get { return _angle <= (90.0 + 2.0) && (_angle >= 90.0 - 2.0); } }
         /// <summary>
         /// Diagonal bands are 40±11 and 130±11 degrees, for example 29..51 and 119..141.
@@ -379,7 +379,7 @@ namespace DraftRecognizer.Utilities
         /// P1, then classifies which end zone they cover. internalSegment is a fraction, so an end
         /// zone of 0.2 means below 0.2 or above 0.8.
         /// </summary>
-        internal eIntersectPoints CheckSegmentOnSegment(Point iPnt0, Point iPnt1, double expanedSegment, double internalSegment)
+        internal eIntersectPoints CheckSegmentOnSegment(Point iPnt0, Point iPnt1, double expandedSegment, double internalSegment)
         {
             double _pntProjOnSeg0 = ((iPnt0 - P0) * _dir) / Length;
             double _pntProjOnSeg1 = ((iPnt1 - P0) * _dir) / Length;

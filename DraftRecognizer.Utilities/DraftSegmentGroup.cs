@@ -36,7 +36,7 @@ namespace DraftRecognizer.Utilities
 
         public double Probability { get; set; }
 
-        public bool IsCompaund => _isGlued;
+        public bool IsCompound => _isGlued;
 
         public double ExtLength => _expanded * Length;
 

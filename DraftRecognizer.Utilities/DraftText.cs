@@ -12,7 +12,7 @@ namespace DraftRecognizer.Utilities
         /// Only the first segment's angle decides; 5 degrees of tolerance either way.
         /// </summary>
         public bool IsVertical => Count == 0 ? false : (this[0].Angle >= 85 && this[0].Angle <= 95);
-        public bool IsHorisontal => Count == 0 ? false : (this[0].Angle <= 5 || this[0].Angle >= 175);
+        public bool IsHorizontal => Count == 0 ? false : (this[0].Angle <= 5 || this[0].Angle >= 175);
 
         /// <summary>
         /// Splits the baseline from iP0 to iP1 at wide gaps, using the per-character lengths given

@@ -450,21 +450,21 @@ namespace DraftRecognizer.Utilities
 
             Point top30 = basePnt + dis * ledgVect;
 
-            DraftZigzagGroup groupp = new DraftZigzagGroup(basePnt);
+            DraftZigzagGroup zigzagGroup = new DraftZigzagGroup(basePnt);
 
-            groupp.Initialize(basePnt, top30, 2 * _graph.getSegment(iItem.segment[1, 0]).Thickness);
+            zigzagGroup.Initialize(basePnt, top30, 2 * _graph.getSegment(iItem.segment[1, 0]).Thickness);
 
             DraftSegment node_20_seg = _graph.getSegment(iItem.segment[1, 0]);
             DraftSegment node_21_seg = _graph.getSegment(iItem.segment[1, 1]);
 
-            groupp.SetBoundingBox(new Point[6] { node_20_seg.P0, node_20_seg.P1, node_21_seg.P0, node_21_seg.P1, groupp.P0, groupp.P1 });
-            groupp.SetExpandedBoundingBox(2);
-            groupp.SetColor(iColor);
-            groupp.Probability = _priority;
+            zigzagGroup.SetBoundingBox(new Point[6] { node_20_seg.P0, node_20_seg.P1, node_21_seg.P0, node_21_seg.P1, zigzagGroup.P0, zigzagGroup.P1 });
+            zigzagGroup.SetExpandedBoundingBox(2);
+            zigzagGroup.SetColor(iColor);
+            zigzagGroup.Probability = _priority;
             // Weight is thickness squared times the mean continuation length.
-            groupp.Weight = groupp.Thickness * groupp.Thickness * widthDis;
+            zigzagGroup.Weight = zigzagGroup.Thickness * zigzagGroup.Thickness * widthDis;
 
-            return groupp;
+            return zigzagGroup;
         }
 
         public void CheckAllSegments()

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace DraftRecognizer.Utilities
 {
-    internal static class GraphNodePostprocessor
+    internal static class GraphNodePostProcessor
     {
         /// <summary>
         /// An internal crossing contributes half of the segment length, because it appears as two
@@ -98,7 +98,7 @@ namespace DraftRecognizer.Utilities
 
             foreach (DraftSegmentGroup group in groupList)
             {
-                int acumCincidences = 0;
+                int accumCoincidences = 0;
 
                 List<DraftSegment> listP = group.SubSegments.FindAll(x => Math.Abs(x.Dir * group.SubSegments[0].Dir) > _kZigzag1);
 
@@ -116,12 +116,12 @@ namespace DraftRecognizer.Utilities
                         double idxL = zigL.ZigzagOnP0 ? (zigP.BasePoint - zigL.P0) * zigL.Perp : (zigP.BasePoint - zigL.P1) * zigL.Perp;
 
                         if (Math.Abs(Math.Abs(idxP) - zigP.Width / 2) <= _epsZigzag * zigP.Width && Math.Abs(Math.Abs(idxL) - zigL.Width / 2) <= _epsZigzag * zigL.Width)
-                            acumCincidences++;
+                            accumCoincidences++;
                     }
                 }
 
-                if (acumCincidences > maxCoincidences)
-                    maxCoincidences = acumCincidences;
+                if (accumCoincidences > maxCoincidences)
+                    maxCoincidences = accumCoincidences;
             }
 
             return maxCoincidences;

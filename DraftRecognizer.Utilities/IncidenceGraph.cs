@@ -1139,7 +1139,7 @@ namespace DraftRecognizer.Utilities
         /// </summary>
         /// <param name="iNode">Node idx</param>
         /// <returns>The number of vertex points of iNode</returns>
-        public int GetNbVeticesInNode(int iNode)
+        public int GetNbVerticesInNode(int iNode)
         {
             return _nodes[iNode].Where(x => (x % 3) != 2).Count();
         }

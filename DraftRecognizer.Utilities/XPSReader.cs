@@ -204,7 +204,7 @@ namespace DraftRecognizer.Utilities
 
     private void AddPath(System.Windows.Shapes.Path iPath, Matrix iTr)
     {
-      int nSegments = 0, nHorisontal = 0, nVertical = 0;
+      int nSegments = 0, nHorizontal = 0, nVertical = 0;
       var brush1 = iPath.Stroke as SolidColorBrush;
       var brush2 = iPath.Fill as SolidColorBrush;
 
@@ -235,7 +235,7 @@ namespace DraftRecognizer.Utilities
           if (lineTo != null)
           {
             AddSegment(prev, lineTo.Point, iPath.StrokeThickness,
-                       fullTransform, color, ref nHorisontal, ref nVertical);
+                       fullTransform, color, ref nHorizontal, ref nVertical);
             nSegments++;
             prev = lineTo.Point;
           }
@@ -246,7 +246,7 @@ namespace DraftRecognizer.Utilities
             {
               foreach (Point p in polylineTo.Points)
               {
-                AddSegment(prev, p, iPath.StrokeThickness, fullTransform, color, ref nHorisontal, ref nVertical);
+                AddSegment(prev, p, iPath.StrokeThickness, fullTransform, color, ref nHorizontal, ref nVertical);
                 nSegments++;
                 prev = p;
               }
@@ -255,7 +255,7 @@ namespace DraftRecognizer.Utilities
         }
       }
       //if mostly horizontal and vertical segments - no check
-      if (nSegments == 0 || (nHorisontal + nVertical) / (double)nSegments > 0.5)
+      if (nSegments == 0 || (nHorizontal + nVertical) / (double)nSegments > 0.5)
         return; 
       //report curves with many segments over a large area, or with very many segments
       if ((nSegments >= 100 && geom.Bounds.Width * geom.Bounds.Height / (_parser.Size.Width * _parser.Size.Height) > 0.1) ||
@@ -285,7 +285,7 @@ namespace DraftRecognizer.Utilities
       DraftSegment segment = null;
         segment = new DraftSegment(iTrans.Transform(iP0), iTrans.Transform(iP1), iThickness, iColor);
         _parser.AddInputSegment(segment);
-      if (segment.IsHorisontal)
+      if (segment.IsHorizontal)
         oHrs++;
       else if (segment.IsVertical)
         oVrt++;
